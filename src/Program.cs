@@ -14,7 +14,7 @@ internal class Program
     Host.CreateDefaultBuilder(args)
         .ConfigureServices((hostContext, services) =>
         {
-            services.AddHostedService<MainService>();
+            services.AddHostedService<Worker>();
         })
         .ConfigureLogging(logging =>
         {
@@ -35,7 +35,7 @@ internal class Program
                 shared: false,
                 retainedFileCountLimit: 31,
                 encoding: null,
-                fileLifecycleHooks: null
+                hooks: null
             )
             .CreateLogger();
     }

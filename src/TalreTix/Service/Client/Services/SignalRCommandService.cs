@@ -1,0 +1,6 @@
+namespace TalreTix.Service.Client.Services
+{
+    public class SignalRCommandService
+    {
+    }
+}
