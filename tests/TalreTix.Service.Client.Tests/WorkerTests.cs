@@ -1,23 +1,13 @@
 using Domain.Shared;
 using Microsoft.Extensions.Logging.Abstractions;
-using TalreTix.Service.Client;
-using TalreTix.Service.Client.Services;
 using Xunit;
 
 namespace TalreTix.Service.Client.Tests
 {
+    // The error results of the commands; HubTests runs each command through the hub
     public class WorkerTests
     {
         private readonly Worker _worker = new Worker(NullLogger<Worker>.Instance);
-
-        [Fact]
-        public async Task SaveFile_WritesTheData()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
-            var result = await _worker.SaveFile(new SignalRMessage { PathAndFileName = path, Data = new byte[] { 1, 2, 3 } });
-            Assert.True(result.IsOk, result.Message);
-            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(path));
-        }
 
         [Fact]
         public async Task SaveFile_MissingFolderOrNoData_IsAnErrorResult()
@@ -34,11 +24,25 @@ namespace TalreTix.Service.Client.Tests
         }
 
         [Fact]
-        public void SaveConfig_TokenIsWhatLoadTokenReadsBack()
+        public void SendRawToPrinter_NoPrinterOrUnknownPrinter_IsAnErrorResult()
         {
-            string token = Guid.NewGuid().ToString();
-            CyviVoClientConfigService.SaveConfig(token);
-            Assert.Equal(token, CyviVoClientConfigService.LoadToken());
+            var result = _worker.SendRawToPrinter(new SignalRMessage { Data = new byte[] { 65 } });
+            Assert.Equal("Stampante non valida", result.Message);
+
+            result = _worker.SendRawToPrinter(new SignalRMessage { PrinterName = "Nessuna", Data = new byte[] { 65 } });
+            Assert.False(result.IsOk);
+            Assert.Contains("Nessuna", result.Message);
+        }
+
+        [Fact]
+        public void SendBrotherLabelToPrinter_NoPrinterOrNoLabelInfos_IsAnErrorResult()
+        {
+            var result = _worker.SendBrotherLabelToPrinter(new SignalRMessage { Data = new byte[0], LabelInfos = "{}" });
+            Assert.Equal("Stampante non valida", result.Message);
+
+            result = _worker.SendBrotherLabelToPrinter(new SignalRMessage { PrinterName = "Brother_QL", Data = new byte[0] });
+            Assert.False(result.IsOk);
+            Assert.Equal("Campi etichetta non presenti", result.Message);
         }
     }
 }

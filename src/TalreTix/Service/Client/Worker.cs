@@ -20,6 +20,7 @@ namespace TalreTix.Service.Client
         private string Token { get; set; } = string.Empty;
         private HubConnection _hubConnection;
         private System.Threading.Timer _timer;
+        private static string HubUrl => Environment.GetEnvironmentVariable("TALRETIX_HUB_URL") ?? "https://hub.example";
         public Worker(ILogger<Worker> logger)
         {
             _logger = logger;
@@ -46,7 +47,7 @@ namespace TalreTix.Service.Client
             Log.Information("Inizialize SignalR");
 
             _hubConnection = new HubConnectionBuilder()
-                .WithUrl($"https://hub.example/localserverhub?token={Token}")
+                .WithUrl($"{HubUrl}/localserverhub?token={Token}")
                 .WithAutomaticReconnect(new[] { TimeSpan.Zero, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(5) })
                 .ConfigureLogging(logging =>
                 {
@@ -301,7 +302,7 @@ namespace TalreTix.Service.Client
 
         private static void _hubMessage_NoConfigurationFound(SignalRMessage msg)
         {
-            OpenUrl("https://hub.example" + "/settings/" + msg.ClientToken);
+            OpenUrl(HubUrl + "/settings/" + msg.ClientToken);
 
         }
 

@@ -16,7 +16,7 @@ namespace TalreTix.Service.Client.Services
             using (HttpClient client = new HttpClient())
             {
                 // L'URL del file da scaricare
-                string url = "https://downloads.example/" + executableName;
+                string url = (Environment.GetEnvironmentVariable("TALRETIX_DOWNLOAD_URL") ?? "https://downloads.example/") + executableName;
 
                 // Effettua la richiesta GET per scaricare il file
                 using (HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
