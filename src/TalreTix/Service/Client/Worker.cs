@@ -115,6 +115,10 @@ namespace TalreTix.Service.Client
             {
                 await FileDownloadHelpers.Download("TalreTixServiceSetup.msi", Path.GetTempPath()); // await para la descarga asincrónica
                 await FileDownloadHelpers.Download("Setup.exe", Path.GetTempPath());
+                if (!OperatingSystem.IsWindows())
+                {
+                    File.SetUnixFileMode(Path.GetTempPath() + @"\" + "Setup.exe", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                }
                 // Ejecutar el archivo descargado
                 Process proc_SetupDotnet = new Process
                 {
