@@ -14,7 +14,10 @@ if [ -n "$missing" ]; then
 fi
 install -m 0700 "$here/jobfile" /usr/lib/cups/backend/jobfile
 pgrep -x cupsd >/dev/null || cupsd
-until lpstat -r >/dev/null 2>&1; do sleep 1; done
+for second in $(seq 30); do
+    lpstat -r | grep -q '^scheduler is running' && break
+    sleep 1
+done
 for queue in Zebra Brother_QL; do
     lpadmin -p $queue -E -v jobfile:/$queue -m raw
 done
