@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using Newtonsoft.Json;
 using TalreTix.Service.Client.Services;
 using Xunit;
 
@@ -93,19 +92,15 @@ namespace TalreTix.Service.Client.Tests
             throw new TimeoutException();
         }
 
-        private static string[] Jobs(string queue)
-        {
-            string folder = Path.Combine("/var/tmp/printers", queue);
-            return Directory.Exists(folder) ? Directory.GetFiles(folder, "job-*") : new string[0];
-        }
-
+        // The stand-in device writes each job to /var/tmp/printers/<queue>/job-<id>
         private async Task<byte[]> PrintAndWaitForJob(CommandExecuteType command, SignalRMessage message)
         {
-            string[] before = Jobs(message.PrinterName);
+            string folder = Directory.CreateDirectory(Path.Combine("/var/tmp/printers", message.PrinterName)).FullName;
+            string[] before = Directory.GetFiles(folder, "job-*");
             await Send(command, message);
             var result = await Answer<SignalRResult>();
             Assert.True(result.IsOk, result.Message);
-            return File.ReadAllBytes(await WaitFor(() => Jobs(message.PrinterName).Except(before).FirstOrDefault()));
+            return File.ReadAllBytes(await WaitFor(() => Directory.GetFiles(folder, "job-*").Except(before).FirstOrDefault()));
         }
 
         [Fact]
@@ -144,19 +139,10 @@ namespace TalreTix.Service.Client.Tests
         [Fact]
         public async Task PrintBrother_SendsAPostScriptJob()
         {
-            var label = new LabelInfo
-            {
-                FontName = "DejaVu Sans",
-                FontSize = 10,
-                IsFontBold = true,
-                LabelInfos = new List<LabelPosition>
-                {
-                    new LabelPosition { X = 10, Y = 10, Value = "Articolo" },
-                    new LabelPosition { X = 5, Y = 5, MaxWidth = 200, MaxHeight = 80 },
-                    new LabelPosition { X = 10, Y = 40, MaxWidth = 60, Value = "un testo che va a capo" }
-                }
-            };
-            var message = new SignalRMessage { PrinterName = "Brother_QL", Data = new byte[0], LabelInfos = JsonConvert.SerializeObject(label) };
+            // a text, a box and a text wrapped to MaxWidth
+            string label = "{\"FontName\":\"DejaVu Sans\",\"FontSize\":10,\"IsFontBold\":true,\"LabelInfos\":[{\"X\":10,\"Y\":10,\"Value\":\"Articolo\"},"
+                + "{\"X\":5,\"Y\":5,\"MaxWidth\":200,\"MaxHeight\":80},{\"X\":10,\"Y\":40,\"MaxWidth\":60,\"Value\":\"un testo che va a capo\"}]}";
+            var message = new SignalRMessage { PrinterName = "Brother_QL", Data = new byte[0], LabelInfos = label };
             byte[] job = await PrintAndWaitForJob(CommandExecuteType.PrintBrother, message);
             Assert.StartsWith("%!PS", Encoding.ASCII.GetString(job));
         }
