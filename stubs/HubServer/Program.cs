@@ -1,4 +1,4 @@
-// Stand-in for the hub server that commands the service, for a person and the tests to drive:
+// Stand-in for the hub server that commands the service, for a person to drive (the tests run a hub of their own):
 // the hub at /localserverhub; POST /send/{command} sends the JSON body as that command's message
 // to every connected client; the clients' answers are printed a line each; the files of
 // downloads/ are served at the site's root, in place of the download site.
