@@ -10,10 +10,17 @@ namespace TalreTix.Service.Client.Tests
         private readonly Worker _worker = new Worker(NullLogger<Worker>.Instance);
 
         [Fact]
-        public async Task SaveFile_MissingFolderOrNoData_IsAnErrorResult()
+        public async Task SaveFile_OutsideTheFolderMissingFolderOrNoData_IsAnErrorResult()
         {
+            // the save folder is the temp folder when TALRETIX_SAVE_FOLDER is unset
+            string outside = Path.Combine(AppContext.BaseDirectory, Guid.NewGuid() + ".txt");
+            var result = await _worker.SaveFile(new SignalRMessage { PathAndFileName = outside, Data = new byte[] { 1 } });
+            Assert.False(result.IsOk);
+            Assert.Contains("fuori dalla cartella", result.Message);
+            Assert.False(File.Exists(outside));
+
             string missingFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "a.txt");
-            var result = await _worker.SaveFile(new SignalRMessage { PathAndFileName = missingFolder, Data = new byte[] { 1 } });
+            result = await _worker.SaveFile(new SignalRMessage { PathAndFileName = missingFolder, Data = new byte[] { 1 } });
             Assert.False(result.IsOk);
             Assert.Contains("non trovata", result.Message);
             Assert.False(File.Exists(missingFolder));

@@ -21,6 +21,7 @@ namespace TalreTix.Service.Client
         private HubConnection _hubConnection;
         private System.Threading.Timer _timer;
         private static string HubUrl => Environment.GetEnvironmentVariable("TALRETIX_HUB_URL") ?? "https://hub.example";
+        private static string SaveFolder => Environment.GetEnvironmentVariable("TALRETIX_SAVE_FOLDER") ?? Path.GetTempPath();
         public Worker(ILogger<Worker> logger)
         {
             _logger = logger;
@@ -148,6 +149,11 @@ namespace TalreTix.Service.Client
             {
                 if (msg != null && msg.Data != null)
                 {
+                    string relativePath = Path.GetRelativePath(SaveFolder, msg.PathAndFileName);
+                    if (relativePath == ".." || relativePath.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(relativePath))
+                    {
+                        return new SignalRResult { IsOk = false, Message = "Percorso " + msg.PathAndFileName + " fuori dalla cartella " + SaveFolder };
+                    }
                     if (!Directory.Exists(Path.GetDirectoryName(msg.PathAndFileName)))
                     {
                         return new SignalRResult { IsOk = false, Message = "Cartella " + Path.GetDirectoryName(msg.PathAndFileName) + " non trovata" };
