@@ -232,7 +232,7 @@ namespace TalreTix.Service.Client
                         return new SignalRResult { IsOk = false, Message = "Campi etichetta non presenti" };
                     }
                     var infoLabel = JsonConvert.DeserializeObject<LabelInfo>(msg.LabelInfos);
-                    var pd = new PrintDocument();
+                    using var pd = new PrintDocument();
                     // Imposta la stampante specifica
                     pd.PrinterSettings.PrinterName = msg.PrinterName;
 
@@ -241,7 +241,7 @@ namespace TalreTix.Service.Client
                     {
                         // Disegna il testo sulla pagina
 
-                        Font font = new Font(infoLabel.FontName, infoLabel.FontSize, infoLabel.IsFontBold ? FontStyle.Bold : FontStyle.Regular);
+                        using Font font = new Font(infoLabel.FontName, infoLabel.FontSize, infoLabel.IsFontBold ? FontStyle.Bold : FontStyle.Regular);
                         Brush brush = Brushes.Black;
                         if (infoLabel.IsRotate)
                         {
