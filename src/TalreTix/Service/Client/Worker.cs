@@ -39,11 +39,11 @@ namespace TalreTix.Service.Client
                     CyviVoClientConfigService.SaveConfig(Guid.NewGuid().ToString());
                     Token = CyviVoClientConfigService.LoadToken();
                 }
-                await InitializeSignalR();
+                await InitializeSignalR(stoppingToken);
             }
         }
 
-        private async Task InitializeSignalR()
+        private async Task InitializeSignalR(CancellationToken stoppingToken)
         {
             Log.Information("Inizialize SignalR");
 
@@ -107,7 +107,7 @@ namespace TalreTix.Service.Client
 
 
 
-            await Connect();
+            await Connect(stoppingToken);
 
         }
         private async Task UpdateClientByExecutable()
@@ -342,10 +342,10 @@ namespace TalreTix.Service.Client
                     if (task.Exception != null)
                     {
                         Log.Debug("Hub connection exception on connect");
-                        await Task.Delay(5000);
-                        await Connect();
+                        await Task.Delay(5000, cancellationToken);
+                        await Connect(cancellationToken);
                     }
-                });
+                }).Unwrap();
         }
 
         private async Task _hubConnection_Closed(Exception arg)
