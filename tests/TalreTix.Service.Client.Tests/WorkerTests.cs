@@ -13,7 +13,7 @@ namespace TalreTix.Service.Client.Tests
         public async Task SaveFile_OutsideTheFolderMissingFolderOrNoData_IsAnErrorResult()
         {
             // the save folder is the temp folder when TALRETIX_SAVE_FOLDER is unset
-            string outside = Path.Combine(AppContext.BaseDirectory, Guid.NewGuid() + ".txt");
+            string outside = Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetTempPath())), Guid.NewGuid() + ".txt");
             var result = await _worker.SaveFile(new SignalRMessage { PathAndFileName = outside, Data = new byte[] { 1 } });
             Assert.False(result.IsOk);
             Assert.Contains("fuori dalla cartella", result.Message);
