@@ -26,10 +26,6 @@ namespace TalreTix.Service.Client.Services
                 json = File.ReadAllText(ConfigPath);
             }
 
-
-            if (string.IsNullOrWhiteSpace(json))
-                json = "";
-
             if (string.IsNullOrWhiteSpace(json))
                 return null;
 
