@@ -13,7 +13,7 @@ if [ -n "$missing" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends $missing
 fi
 install -m 0700 "$here/jobfile" /usr/lib/cups/backend/jobfile
-pgrep -x cupsd >/dev/null || cupsd
+lpstat -r | grep -q '^scheduler is running' || cupsd
 for second in $(seq 30); do
     lpstat -r | grep -q '^scheduler is running' && break
     sleep 1
