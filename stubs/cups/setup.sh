@@ -13,9 +13,10 @@ if [ -n "$missing" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends $missing
 fi
 install -m 0700 "$here/jobfile" /usr/lib/cups/backend/jobfile
-lpstat -r | grep -q '^scheduler is running' || cupsd
+scheduler_running() { lpstat -r | grep -q '^scheduler is running'; }
+scheduler_running || cupsd
 for second in $(seq 30); do
-    lpstat -r | grep -q '^scheduler is running' && break
+    scheduler_running && break
     sleep 1
 done
 for queue in Zebra Brother_QL; do
